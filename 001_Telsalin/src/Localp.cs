@@ -15,7 +15,7 @@ namespace Telsalin
         /// sits in bits 4-7 of toct, so it is at most 15; a scalar (rank 0) gives 1, and any zero
         /// dimension gives 0. The product is 32-bit and wraps on overflow.
         /// </summary>
-        unsafe private static uint fast_bndcalc(Pocket* p)
+        unsafe internal static uint fast_bndcalc(Pocket* p)
         {
             uint i = 1;
             uint d = ((uint)(p->toct)) >> 4 & 15;
@@ -24,13 +24,11 @@ namespace Telsalin
             {
                 // Dimensions are stored as consecutive 4-byte cells starting at dims0, one for
                 // each axis.
-                Pocket* pi = &(p->dims0);
+                Pocket* pi = (Pocket*)&(p->dims0);
                 for (uint n = d; n > 0; n--)
                 {
                     i *= (uint)(pi->val);
-                    // The pointer is advanced by casting it to uint, so this arithmetic assumes
-                    // 32-bit addresses.
-                    pi = (Pocket*)(((uint)pi) + 4);
+                    pi = (Pocket*)(((nint)pi) + 4);
                 }
             }
             return i;
@@ -220,9 +218,9 @@ namespace Telsalin
             
             if (c > 0)
             {
-                Pocket* pi = &(p->dims0);
+                Pocket* pi = (Pocket*)&(p->dims0);
                 
-                for (int i = 0; i < c; ++i, pi = (Pocket*)(((uint)pi) + 4))
+                for (int i = 0; i < c; ++i, pi = (Pocket*)(((nint)pi) + 4))
                 {
                     ret[i] = pi->val;
                 }
@@ -238,9 +236,9 @@ namespace Telsalin
             
             if (c > 0)
             {
-                Pocket* pi = &(p->dims0);
+                Pocket* pi = (Pocket*)&(p->dims0);
                 
-                for (int i = 0; i < c; ++i, pi = (Pocket*)(((uint)pi) + 4))
+                for (int i = 0; i < c; ++i, pi = (Pocket*)(((nint)pi) + 4))
                 {
                     ret[i] = (uint)(pi->val);
                 }
@@ -511,17 +509,17 @@ namespace Telsalin
             tmp = do_getarray(eltype, l, bnd);
             pp = get_pp(index);
             *(pp) = tmp;
-            ps = &(tmp->dims0);
+            ps = (Pocket*)&(tmp->dims0);
 
             for (i = 0; i < l; ++i)
             {
                 ps->val = (int)shape[i];
-                ps = (Pocket*)(((uint)ps) + 4);
+                ps = (Pocket*)(((nint)ps) + 4);
             }
 
             // Data begins after the 12-byte header and the rank dimension cells. For example, a
             // rank-2 array has its data at tmp + 12 + 8 = tmp + 20.
-            tmp = (Pocket*)(((((int)(tmp->toct >> 4 & 15)) * 4) + (uint)tmp) + 12);
+            tmp = (Pocket*)(((((int)(tmp->toct >> 4 & 15)) * 4) + (nint)tmp) + 12);
 
             return (nint)tmp;
         }
@@ -753,7 +751,7 @@ namespace Telsalin
             // after the allocation.
             get_pp(index);
             Pocket* dbl = do_getarray(ELTYPES.APLDOUB, 0, 1);
-            *(double*)(((uint)dbl)+12) = i;
+            *(double*)(((nint)dbl)+12) = i;
             return install(dbl, index);
         }
 
@@ -869,7 +867,7 @@ namespace Telsalin
             if (success && null != to) {
                 // The prototype pointer sits where element 0 would be: header (12) + rank × 4. For
                 // example, a rank-1 empty array holds it at p + 16.
-                p = *(Pocket**)(((uint)p) + 12 + (((uint)p->toct >> 4) & 15) * 4);
+                p = *(Pocket**)(((nint)p) + 12 + (((uint)p->toct >> 4) & 15) * 4);
                 to.install(p, null_index());
                 p->@lock ++;
             }
