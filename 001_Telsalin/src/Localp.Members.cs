@@ -31,7 +31,7 @@ namespace Telsalin
                     return null;
                 }
                 check_nested_access(p, i);
-                pp = (Pocket**)(((nint)p) + 12 + ((p->toct >> 4) & 15) * 4) + i;
+                pp = (Pocket**)Module1.Data(p) + i;
             }
             return pp;
         }
