@@ -31,7 +31,7 @@ namespace Telsalin
                     return null;
                 }
                 check_nested_access(p, i);
-                pp = (Pocket**)Module1.Data(p) + i;
+                pp = (Pocket**)PocketConversions.Data(p) + i;
             }
             return pp;
         }
@@ -66,8 +66,8 @@ namespace Telsalin
             ELTYPES t = (ELTYPES)((old->toct >> 8) & 15);
             byte* to = (byte*)mkarray(t, els, index);
             uint n = Math.Min(fast_bndcalc(old), fast_bndcalc(*get_pp(index)));
-            int size = Module1.CellSize(t);
-            Buffer.MemoryCopy(Module1.Data(old), to, n * size, n * size);
+            int size = PocketConversions.CellSize(t);
+            Buffer.MemoryCopy(PocketConversions.Data(old), to, n * size, n * size);
             for (uint i = 0; t == ELTYPES.APLPNTR && i < n; ++i)
             {
                 Pocket* e = ((Pocket**)to)[i];
@@ -89,7 +89,7 @@ namespace Telsalin
 
         unsafe public int pocktoint32(uint[] index)
         {
-            return (int)Module1.PockToType(sdyalog, *get_pp(index), -1, typeof(int));
+            return (int)PocketConversions.PockToType(sdyalog, *get_pp(index), -1, typeof(int));
         }
 
         public int pocktoint32(int[] index)

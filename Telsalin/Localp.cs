@@ -583,23 +583,23 @@ namespace Telsalin
 
         unsafe public String pocktostring()
         {
-            return Module1.PockToString( *(get_pp(null_index())));
+            return PocketConversions.PockToString( *(get_pp(null_index())));
         }
         unsafe public String pocktostring(int index)
         {
-            return Module1.PockToString( *(get_pp(new uint[1] {(uint)index})));
+            return PocketConversions.PockToString( *(get_pp(new uint[1] {(uint)index})));
         }
         unsafe public String pocktostring(uint index)
         {
-            return Module1.PockToString( *(get_pp(new uint[1] {index})));
+            return PocketConversions.PockToString( *(get_pp(new uint[1] {index})));
         }
         unsafe public String pocktostring(int[] index)
         {
-            return Module1.PockToString( *(get_pp(new_shape(index))));
+            return PocketConversions.PockToString( *(get_pp(new_shape(index))));
         }
         unsafe public String pocktostring(uint[] index)
         {
-            return Module1.PockToString( *(get_pp(index)));
+            return PocketConversions.PockToString( *(get_pp(index)));
         }
 
         static public int range_check(int val, int min, int max) {
@@ -676,22 +676,22 @@ namespace Telsalin
             return pocktoobj(index, (System.Type)null);
         }
         unsafe public object pocktoobj(uint[] index) {
-            return Module1.PockToType(sdyalog, *get_pp(index), -1, null);
+            return PocketConversions.PockToType(sdyalog, *get_pp(index), -1, null);
         }
         unsafe public object pocktoobj(System.Type t) {
-            return Module1.PockToType(sdyalog, *get_pp(null_index()), -1, t);
+            return PocketConversions.PockToType(sdyalog, *get_pp(null_index()), -1, t);
         }
         unsafe public object pocktoobj(int index, System.Type t) {
-            return Module1.PockToType(sdyalog, *get_pp(new uint[1] {(uint)index}), -1, t);
+            return PocketConversions.PockToType(sdyalog, *get_pp(new uint[1] {(uint)index}), -1, t);
         }
         unsafe public object pocktoobj(uint index, System.Type t) {
-            return Module1.PockToType(sdyalog, *get_pp(new uint[1] {index}), -1, t);
+            return PocketConversions.PockToType(sdyalog, *get_pp(new uint[1] {index}), -1, t);
         }
         unsafe public object pocktoobj(int[] index, System.Type t) {
-            return Module1.PockToType(sdyalog, *get_pp(new_shape(index)), -1, t);
+            return PocketConversions.PockToType(sdyalog, *get_pp(new_shape(index)), -1, t);
         }
         unsafe public object pocktoobj(uint[] index, System.Type t) {
-            return Module1.PockToType(sdyalog, *get_pp(index), -1, t);
+            return PocketConversions.PockToType(sdyalog, *get_pp(index), -1, t);
         }
 
         unsafe public nint objtopock(object obj) {
@@ -708,7 +708,7 @@ namespace Telsalin
         }
         unsafe public nint objtopock(object obj, uint[] index) {
             Pocket** pp = get_pp(index);
-            Pocket* p = Module1.ObjectToPock(sdyalog, obj);
+            Pocket* p = PocketConversions.ObjectToPock(sdyalog, obj);
             return install(p, index);
         }
 
@@ -726,7 +726,7 @@ namespace Telsalin
         }
         unsafe public nint stringtopock(String s, uint[] index) {
             Pocket** pp = get_pp(index);
-            Pocket* p = Module1.StringToPock(sdyalog, s);
+            Pocket* p = PocketConversions.StringToPock(sdyalog, s);
             return install(p, index);
         }
 

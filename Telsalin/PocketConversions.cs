@@ -6,7 +6,7 @@ namespace Telsalin
     /// <summary>
     /// Conversions between .NET values and pockets.
     /// </summary>
-    unsafe internal static class Module1
+    unsafe internal static class PocketConversions
     {
         // The low 16 bits of toct of the null pocket, a .NET null.
         private const int NULLPOCKET = 40965;
