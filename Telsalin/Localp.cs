@@ -84,7 +84,7 @@ namespace Telsalin
 
         private static uint[] new_index(uint i)
         {
-            return new uint[1] { (uint)i };
+            return new uint[1] { i };
         }
 
         private static uint[] new_index(int i)
@@ -111,7 +111,7 @@ namespace Telsalin
 
         private static uint[] new_shape(uint i)
         {
-            return new uint[1] { (uint)i };
+            return new uint[1] { i };
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace Telsalin
 
         unsafe internal Pocket** get_pp(uint index)
         {
-            return get_pp(new uint[1] { (uint)index });
+            return get_pp(new uint[1] { index });
         }
 
         unsafe internal nint install(Pocket* p)
@@ -444,7 +444,7 @@ namespace Telsalin
 
         public nint mkarray(Telsalin.Interop.ELTYPES eltype, uint bound, uint[] index)
         {
-            return mkarray(eltype, new uint[1] { (uint)bound }, index);
+            return mkarray(eltype, new uint[1] { bound }, index);
         }
 
         public nint mkarray(Telsalin.Interop.ELTYPES eltype, int[] shape)
@@ -494,10 +494,10 @@ namespace Telsalin
             // scalar.
             for (c = 0; c < l; ++c)
             {
-                ulong v = (ulong)((ulong)shape[c] * bnd);
+                ulong v = (ulong)shape[c] * bnd;
                 uint hi = (uint)(v>>32);
                 bnd = (uint)v;
-                if (hi != (ulong)0)
+                if (hi != 0)
                 {
                     throw new ShapeException();
                 }
@@ -519,16 +519,14 @@ namespace Telsalin
 
             // Data begins after the 12-byte header and the rank dimension cells. For example, a
             // rank-2 array has its data at tmp + 12 + 8 = tmp + 20.
-            tmp = (Pocket*)(((((int)(tmp->toct >> 4 & 15)) * 4) + (nint)tmp) + 12);
+            tmp = (Pocket*)((((tmp->toct >> 4 & 15) * 4) + (nint)tmp) + 12);
 
             return (nint)tmp;
         }
 
         unsafe public void resizearray(int[] els, int[] index)
         {
-            uint[] index2 = new_shape(index);
-            uint[] els2 = new_shape(els);
-            resizearray(els2, index2);
+            resizearray(new_shape(els), new_shape(index));
         }
 
         unsafe public void resizevector(int els)
@@ -553,7 +551,7 @@ namespace Telsalin
         }
         unsafe public void resizevector(uint els, uint[] index)
         {
-            resizearray(new uint[1] { (uint)els }, index);
+            resizearray(new uint[1] { els }, index);
         }
 
         unsafe public void resizematrix(int rows, int cols)
@@ -707,7 +705,7 @@ namespace Telsalin
             return objtopock(obj, new_shape(index));
         }
         unsafe public nint objtopock(object obj, uint[] index) {
-            Pocket** pp = get_pp(index);
+            get_pp(index);
             Pocket* p = PocketConversions.ObjectToPock(sdyalog, obj);
             return install(p, index);
         }
@@ -725,7 +723,7 @@ namespace Telsalin
             return stringtopock(s, new_shape(index));
         }
         unsafe public nint stringtopock(String s, uint[] index) {
-            Pocket** pp = get_pp(index);
+            get_pp(index);
             Pocket* p = PocketConversions.StringToPock(sdyalog, s);
             return install(p, index);
         }
@@ -770,35 +768,35 @@ namespace Telsalin
 
         public nint int16topock(Int16 i) {
             // Narrow integers and bools are all widened and stored through int32topock.
-            return int32topock((int)i, null_index());
+            return int32topock(i, null_index());
         }
         public nint int16topock(Int16 i, int index) {
-            return int32topock((int)i, new uint[1] {(uint)index});
+            return int32topock(i, new uint[1] {(uint)index});
         }
         public nint int16topock(Int16 i, uint index) {
-            return int32topock((int)i, new uint[1] {index});
+            return int32topock(i, new uint[1] {index});
         }
         public nint int16topock(Int16 i, int[] index) {
-            return int32topock((int)i, new_shape(index));
+            return int32topock(i, new_shape(index));
         }
         public nint int16topock(Int16 i, uint[] index) {
-            return int32topock((int)i, index);
+            return int32topock(i, index);
         }
 
         public nint int8topock(sbyte i) {
-            return int32topock((int)i, null_index());
+            return int32topock(i, null_index());
         }
         public nint int8topock(sbyte i, int index) {
-            return int32topock((int)i, new uint[1] {(uint)index});
+            return int32topock(i, new uint[1] {(uint)index});
         }
         public nint int8topock(sbyte i, uint index) {
-            return int32topock((int)i, new uint[1] {index});
+            return int32topock(i, new uint[1] {index});
         }
         public nint int8topock(sbyte i, int[] index) {
-            return int32topock((int)i, new_shape(index));
+            return int32topock(i, new_shape(index));
         }
         public nint int8topock(sbyte i, uint[] index) {
-            return int32topock((int)i, index);
+            return int32topock(i, index);
         }
 
         public nint booltopock([MarshalAs(UnmanagedType.U1)] bool i) {
