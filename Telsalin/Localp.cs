@@ -286,7 +286,7 @@ namespace Telsalin
                 Pocket* p = *pp;
                 if (p != null)
                 {
-                    if ((p->toct & 0xFFFF) != 40965)
+                    if ((p->toct & 0xFFFF) != PocketConversions.NULLPOCKET)
                     {
                         return false;
                     }
@@ -859,7 +859,7 @@ namespace Telsalin
             Pocket** pp = get_pp(index);
             Pocket* p = *pp;
             // p is dereferenced without a null check, so the slot must hold a pocket.
-            bool isarr = (0 == ((p->toct & 15) - 7));
+            bool isarr = (p->toct & 15) == (int)POCKTYPES.POC4NEST;
             bool isempty = (0u == fast_bndcalc(p));
             bool success = isarr && isempty;
             if (success && null != to) {

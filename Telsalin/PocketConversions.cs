@@ -9,7 +9,7 @@ namespace Telsalin
     unsafe internal static class PocketConversions
     {
         // The low 16 bits of toct of the null pocket, a .NET null.
-        private const int NULLPOCKET = 40965;
+        internal const int NULLPOCKET = 40965;
 
         /// <summary>
         /// The first data cell: after the 12-byte header and one 4-byte cell per dimension.
