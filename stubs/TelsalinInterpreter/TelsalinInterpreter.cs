@@ -1,6 +1,6 @@
 // A stand-in for the Telsalin interpreter, the host that this bridge runs in. It is not the
 // interpreter: it only fills the interface table with its own functions, which make, release and
-// squeeze real pockets in native memory, so that Localp's jobs can run without the host.
+// squeeze real pockets in native memory, so that Localp's calls can run without the host.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
