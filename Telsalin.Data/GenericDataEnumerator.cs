@@ -10,22 +10,17 @@ namespace Telsalin.Data
 		public virtual bool MoveNext()
 		{
 			// Index stops at count, so calls past the end keep returning false.
-			int num = index + 1;
-			int num2 = count;
-			int num3 = num2;
-			int num4;
-			if (num3 >= num)
+			int next = index + 1;
+			if (count >= next)
 			{
-				num4 = num;
+				index = next;
 			}
 			else
 			{
-				num4 = num2;
+				index = count;
 			}
-			int num5 = num4;
-			index = num5;
 			current = null;
-			return unchecked((index < count));
+			return index < count;
 		}
 
 		public virtual void Reset()
@@ -43,7 +38,7 @@ namespace Telsalin.Data
 				{
 					current = list[index];
 				}
-				return ((T)current);
+				return (T)current;
 			}
 		}
 
@@ -75,7 +70,7 @@ namespace Telsalin.Data
 		{
 			get
 			{
-				return (object)GenericCurrent;
+				return GenericCurrent;
 			}
 		}
 
